@@ -746,10 +746,10 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                         continue;
                     }
 
-                    // Each translation carries two texts: DisplayName becomes the translated
-                    // specification name (TranslationProperty Name "name"), and Value becomes
+                    // Each translation carries two texts: TranslatedName becomes the translated
+                    // specification name (TranslationProperty Name "name"), and TranslatedContent becomes
                     // content in that language.
-                    var translatedValue = translation.DisplayName.TruncateToMaxLength<TranslationProperty>(x => x.TranslatedValue);
+                    var translatedValue = translation.TranslatedName.TruncateToMaxLength<TranslationProperty>(x => x.TranslatedValue);
                     // Matched by language and specification id; the preloaded rows are already
                     // limited to the Name "name".
                     var translationProperty = translationProperties.FirstOrDefault(x => x.LanguageId == language.Id && x.ParentId == specification.Id);
@@ -776,7 +776,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                     // content, even if the translated text is blank.
                     if (specification.ContentManagerId != null)
                     {
-                        this.contentService.CreateContent(specification.ContentManagerId.Value, translation.Value, language.Id);
+                        this.contentService.CreateContent(specification.ContentManagerId.Value, translation.TranslatedContent, language.Id);
                     }
                 }
             }
