@@ -3,6 +3,7 @@
  * the plug-in, stays up until Ctrl+C or SIGTERM, then stops the PIM synchronization.
  */
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services.Interfaces;
@@ -17,6 +18,10 @@ namespace Jalnotec.Stubs.Host
         {
             using var services = HostBootstrapper.BuildServiceProvider();
             HostBootstrapper.RunStartupTasks(services);
+            var manager = services.GetRequiredService<IPimSynchronizationManager>();
+            // The host reads the manager's own running flag, which it sets only once the processor has started.
+            var running = (bool)manager.GetType().GetField("isRunning", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(manager)!;
+            Console.WriteLine(running ? "PIM synchronization started." : "PIM synchronization not started (disabled or not configured).");
             using var stop = new ManualResetEventSlim();
             Action<PosixSignalContext> onSignal = context =>
             {
@@ -27,7 +32,7 @@ namespace Jalnotec.Stubs.Host
             using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, onSignal);
             Console.WriteLine("Host started; Ctrl+C or SIGTERM stops it.");
             stop.Wait();
-            services.GetRequiredService<IPimSynchronizationManager>().StopAsync().GetAwaiter().GetResult();
+            manager.StopAsync().GetAwaiter().GetResult();
             Console.WriteLine("Host stopped.");
         }
     }

@@ -298,6 +298,7 @@ namespace Jalnotec.Stubs.ServiceBus
             }
 
             stored.Holder = null;
+            Console.WriteLine($"{stored.Entity.Name}: message {stored.Sequence} {status}{(reason is null ? string.Empty : $" ({reason}: {description})")}");
             if (status == "completed")
             {
                 return true;
