@@ -23,8 +23,8 @@ namespace Jalnotec.Pim.B2B.Subscriber.Tests
         [Fact]
         public async Task VariantTypeCreatesUpdatesAndDeletesStyleClassTraitsAndValues()
         {
-            Guid classId = Guid.NewGuid(), traitId = Guid.NewGuid(), keptId = Guid.NewGuid(), droppedId = Guid.NewGuid();
-            object Value(Guid id, string value) => new { Id = id, PropertyValue = value, SwatchHexCode = "#1A2B3C" };
+            Guid classId = Guid.NewGuid(), traitId = Guid.NewGuid(), keptId = Guid.NewGuid(), droppedId = Guid.NewGuid(), imageId = Guid.NewGuid();
+            object Value(Guid id, string value, string? hexCode = "#1A2B3C") => new { Id = id, PropertyValue = value, SwatchHexCode = hexCode };
             await TestHost.HandleAsync(MessageType.VariantType, new
             {
                 Id = classId, Name = $"Colors {classId}",
@@ -33,7 +33,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Tests
             await TestHost.HandleAsync(MessageType.VariantType, new
             {
                 Id = classId, Name = $"Colors {classId}",
-                VariantTypeProperties = new[] { new { Id = traitId, PropertyDisplayName = "Shade", VariantTypePropertyValues = new[] { Value(keptId, "Crimson") } } },
+                VariantTypeProperties = new[] { new { Id = traitId, PropertyDisplayName = "Shade", VariantTypePropertyValues = new[] { Value(keptId, "Crimson"), Value(imageId, "Print", null) } } },
             });
 
             var entities = TestHost.Entities;
@@ -41,9 +41,24 @@ namespace Jalnotec.Pim.B2B.Subscriber.Tests
             var kept = entities.GetEntity<StyleTraitValue>(keptId);
             Assert.Equal(("Crimson", "1A2B3C"), (kept?.Value, kept?.SwatchColorValue));
             Assert.Null(entities.GetEntity<StyleTraitValue>(droppedId));
+            Assert.Equal("Print", entities.GetEntity<StyleTraitValue>(imageId)?.Value);
 
             Assert.Equal(MessageProcessingResult.Complete, await TestHost.HandleAsync(MessageType.VariantType, new { Id = classId, IsDeleted = true }));
             Assert.Null(TestHost.Entities.GetEntity<StyleClass>(classId));
+        }
+
+        [Fact]
+        public void BatchDeleteRemovesEveryMatchTrackedInTheUnitOfWork()
+        {
+            var entities = TestHost.Entities;
+            var name = $"Batch {Guid.NewGuid()}";
+            for (var i = 0; i < 3; i++)
+            {
+                entities.CreateEntity<StyleClass>($"{name} {i}");
+            }
+
+            entities.BatchDelete<StyleClass>(x => x.Name.StartsWith(name), 2);
+            Assert.Empty(entities.GetEntities<StyleClass>(x => x.Name.StartsWith(name)));
         }
 
         [Fact]
@@ -51,12 +66,13 @@ namespace Jalnotec.Pim.B2B.Subscriber.Tests
         {
             Guid parentId = Guid.NewGuid(), childId = Guid.NewGuid(), orphanId = Guid.NewGuid();
             var attributeType = $"Fabric {childId}";
+            var urlSegment = "shirts-" + new string('x', 120);
             await TestHost.HandleAsync(MessageType.Property, new { MappedToField = "_Attribute", NewDisplayName = attributeType });
             var websites = new[] { new { Name = "Main" } };
             await TestHost.HandleAsync(MessageType.CategoryTree, new { Id = parentId, Name = "Clothes", Websites = websites });
             await TestHost.HandleAsync(MessageType.CategoryTree, new
             {
-                Id = childId, ParentId = parentId, Name = "Shirts", Websites = websites,
+                Id = childId, ParentId = parentId, Name = "Shirts", UrlSegment = urlSegment, Websites = websites,
                 Properties = new[] { new { PropertyDisplayName = attributeType, SortOrder = 1 } },
             });
             await TestHost.HandleAsync(MessageType.CategoryTree, new { Id = orphanId, ParentId = Guid.NewGuid(), Name = "Orphans", Websites = websites });
@@ -64,7 +80,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Tests
             var entities = TestHost.Entities;
             var parent = entities.GetEntities<Category>(x => x.PimCategoryId == parentId).Single();
             var child = entities.GetEntities<Category>(x => x.PimCategoryId == childId).Single();
-            Assert.Equal(parent.Id, child.ParentId);
+            Assert.Equal((parent.Id, urlSegment), (child.ParentId, child.UrlSegment));
             var attributeTypeId = entities.GetEntity<AttributeType>(attributeType)!.Id;
             Assert.Contains(entities.GetEntities<CategoryAttributeType>(x => x.CategoryId == child.Id), x => x.AttributeTypeId == attributeTypeId);
             Assert.Empty(entities.GetEntities<Category>(x => x.PimCategoryId == orphanId));
@@ -118,11 +134,13 @@ namespace Jalnotec.Pim.B2B.Subscriber.Tests
             {
                 Id = pimId, ProductNumber = number, ProductTitle = "Plain shirt", ParentId = parentPimId, Parent = $"{number}-PARENT",
                 Attributes = new[] { new { Name = "Size", Values = new[] { "M" } } },
+                Documents = new[] { new { Name = "Care guide", Language = (string?)null } },
             });
             var created = TestHost.Entities.GetEntity<Product>(number)!;
             Assert.Equal(TestHost.Entities.GetEntity<Product>($"{number}-PARENT")?.Id, created.StyleParentId);
             Assert.Equal("Plain shirt", created.ShortDescription);
             Assert.Single(TestHost.Entities.GetEntities<ProductAttributeValue>(x => x.ProductId == created.Id));
+            Assert.Null(TestHost.Entities.GetEntities<Document>(x => x.ParentId == created.Id).Single().LanguageId);
 
             await TestHost.HandleAsync(MessageType.Product, new { Id = pimId, ProductNumber = $"{number}-2" });
             Assert.Equal(created.Id, TestHost.Entities.GetEntity<Product>($"{number}-2")?.Id);

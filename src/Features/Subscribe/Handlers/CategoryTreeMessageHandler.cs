@@ -126,7 +126,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                 //The category names and URL segments should match the name and URL segment in our PIM so that it makes it easy to troubleshoot.
                 category.Name = categoryTree.Name.TruncateToMaxLength<Category>(x => x.Name);
                 category.ShortDescription = categoryTree.Name.TruncateToMaxLength<Category>(x => x.ShortDescription);
-                category.UrlSegment = categoryTree.UrlSegment.TruncateToMaxLength<Category>(x => x.ShortDescription);
+                category.UrlSegment = categoryTree.UrlSegment.TruncateToMaxLength<Category>(x => x.UrlSegment);
                 category.SortOrder = categoryTree.DisplaySequence;
                 // Missing image, alt text and Open Graph values become empty strings before
                 // truncation, so these columns never receive null.

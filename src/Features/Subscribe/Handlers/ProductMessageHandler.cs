@@ -326,7 +326,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
 
                 // ProductContent translations become language-specific content rather than
                 // TranslationProperty rows, and the loop then moves on to the next field.
-                if (property.IscField == ProductContentPropertyName)
+                if (property.IscField.EqualsIgnoreCase(ProductContentPropertyName))
                 {
                     foreach (var translation in property.TranslatedValues)
                     {
@@ -1002,7 +1002,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                 commerceProductDocument.ParentTable = "ProductTable";
                 // LanguageId is the id for the document's language code, or null when that code is
                 // not among the loaded languages.
-                commerceProductDocument.LanguageId = languages.TryGetValue(productMedia.Language, out var language) ? (Guid?)language.Id : null;
+                commerceProductDocument.LanguageId = productMedia.Language != null && languages.TryGetValue(productMedia.Language, out var language) ? (Guid?)language.Id : null;
                 remainingProductDocumentIds.Add(commerceProductDocument.Id);
             }
 

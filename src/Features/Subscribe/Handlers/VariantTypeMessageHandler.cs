@@ -96,7 +96,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                 foreach (var variantTypePropertyValue in variantTypeProperty.VariantTypePropertyValues)
                 {
                     // Values are matched by id across every loaded trait, not only the current
-                    // one.
+                    // one, and a matched value moves to the current trait.
                     if (!styleTraitValues.TryGetValue(variantTypePropertyValue.Id, out var styleTraitValue))
                     {
                         styleTraitValue = entityManagementService.CreateEntity<StyleTraitValue>(styleTrait.Id, variantTypePropertyValue.PropertyValue);
@@ -105,6 +105,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                     }
                     else
                     {
+                        styleTraitValue.StyleTraitId = styleTrait.Id;
                         styleTraitValue.Value = variantTypePropertyValue.PropertyValue.TruncateToMaxLength<StyleTraitValue>(x => x.Value);
                         styleTraitValue.AddSystemProperties();
                     }
@@ -112,7 +113,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                     styleTraitValue.SortOrder = variantTypePropertyValue.SortOrder;
                     styleTraitValue.Description = variantTypePropertyValue.SwatchDescription.TruncateToMaxLength<StyleTraitValue>(x => x.Description);
                     // The leading '#' is stripped, so "#1A2B3C" is stored as "1A2B3C".
-                    styleTraitValue.SwatchColorValue = variantTypePropertyValue.SwatchHexCode.TrimStart('#');
+                    styleTraitValue.SwatchColorValue = variantTypePropertyValue.SwatchHexCode?.TrimStart('#');
                     styleTraitValue.SwatchImageValue = variantTypePropertyValue.SwatchImage;
                     styleTraitValue.SwatchType = variantTypePropertyValue.SwatchType.ToString();
                     remainingStyleTraitValueIds.Add(styleTraitValue.Id);

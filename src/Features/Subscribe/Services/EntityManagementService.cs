@@ -20,6 +20,7 @@ using Jalnotec.Pim.B2B.Subscriber.Extensions;
 using Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services.Interfaces;
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
@@ -58,7 +59,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services
 		/// Natural key properties per entity type. The cache is shared by all instances and filled
 		/// the first time CreateEntity runs for a type.
 		/// </summary>
-		private static readonly Dictionary<Type, PropertyInfo[]> naturalKeyDictionary = new ();
+		private static readonly ConcurrentDictionary<Type, PropertyInfo[]> naturalKeyDictionary = new ();
 
         /// <summary>
         /// Lazy-initialized Unit of Work.
@@ -201,10 +202,12 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services
             // take positions 0–99, 100–199 and 200–249 of the Id ordering.
             var totalRecords = GetEntities(where).LongCount(); // Get total record count
             var batches = (int)Math.Ceiling((double)totalRecords / batchSize); // Calculate number of batches
-            
+            // The matches are read once, so rows deleted by an earlier batch cannot shift the
+            // positions of the later ones.
+            var entities = GetEntities(where).ToList().AsQueryable();
+
             for (var i = 0; i < batches; i++)
             {
-                var entities = GetEntities(where);
                 var paramter = Expression.Parameter(typeof(T), "x");
                 // The ordering key is built as an expression tree over IBusinessObject.Id so it
                 // can be used as a query ordering for any T; Skip and Take rely on that order to
