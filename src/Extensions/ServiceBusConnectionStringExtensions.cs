@@ -4,6 +4,7 @@
  */
 using System;
 using System.Text.RegularExpressions;
+using Jalnotec.Pim.B2B.Subscriber.Constants;
 
 namespace Jalnotec.Pim.B2B.Subscriber.Extensions;
 
@@ -14,11 +15,11 @@ internal static class ServiceBusConnectionStringExtensions
     /// leading semicolon, so an EntityPath at the very start of the string never matches.
     /// </summary>
     private static readonly Regex InboundConnectionStringRegex = new Regex(
-        Regex.Escape(";EntityPath=") + Regex.Escape("data-synchronization-") + @"(.*?)(?:;|$)",
+        Regex.Escape(ServiceBusConstants.EntityPathPrefix) + Regex.Escape(ServiceBusConstants.DataSynchronizationPrefix) + @"(.*?)(?:;|$)",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     private static readonly Regex OutboundConnectionStringRegex = new Regex(
-        Regex.Escape(";EntityPath=") + @"(.*?)(?:;|$)",
+        Regex.Escape(ServiceBusConstants.EntityPathPrefix) + @"(.*?)(?:;|$)",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     public static (string topicName, Guid tenantId) ExtractInboundInformation(this string connectionString)
@@ -26,7 +27,7 @@ internal static class ServiceBusConnectionStringExtensions
         var match = InboundConnectionStringRegex.Match(connectionString);
         if (!match.Success)
         {
-            throw new ArgumentException("Could not extract data from connection string", nameof(connectionString));
+            throw new ArgumentException(ErrorMessages.ConnectionString.ExtractionFailed, nameof(connectionString));
         }
 
         var tenantIdString = match.Groups[1].Value;
@@ -35,7 +36,7 @@ internal static class ServiceBusConnectionStringExtensions
         // tenant is Guid.Empty when the captured suffix is not a GUID, and callers must reject
         // that.
         return (
-            string.Concat("data-synchronization-", tenantIdString),
+            string.Concat(ServiceBusConstants.DataSynchronizationPrefix, tenantIdString),
             Guid.TryParse(tenantIdString, out var tenantId) ? tenantId : Guid.Empty
         );
     }
@@ -45,7 +46,7 @@ internal static class ServiceBusConnectionStringExtensions
         var match = OutboundConnectionStringRegex.Match(connectionString);
         if (!match.Success)
         {
-            throw new ArgumentException("Could not extract data from connection string", nameof(connectionString));
+            throw new ArgumentException(ErrorMessages.ConnectionString.ExtractionFailed, nameof(connectionString));
         }
 
         return match.Groups[1].Value;

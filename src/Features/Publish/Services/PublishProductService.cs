@@ -101,14 +101,14 @@ internal class PublishProductService : IPublishProductService
         
         if (string.IsNullOrWhiteSpace(options.OutboundConnectionString))
         {
-            throw new InvalidOperationException("Outbound connection string must be provided in ListenerOptions");
+            throw new InvalidOperationException(ErrorMessages.ConnectionString.OutboundConnectionStringRequired);
         }
 
         // Only the prefix is checked here, so a string ending in ';EntityPath=' passes this check
         // and is rejected by the queue-name check below.
         if (!options.OutboundConnectionString.ContainsIgnoreCase(ServiceBusConstants.EntityPathPrefix))
         {
-            throw new InvalidOperationException("Outbound connection string must contain an EntityPath");
+            throw new InvalidOperationException(ErrorMessages.ConnectionString.OutboundMissingEntityPath);
         }
 
         // If the inbound string has no EntityPath with the data-synchronization- prefix, the call
@@ -119,13 +119,13 @@ internal class PublishProductService : IPublishProductService
 
         if (extractedTenantId == Guid.Empty)
         {
-            throw new InvalidOperationException("Tenant Id is incorrect");
+            throw new InvalidOperationException(ErrorMessages.ConnectionString.TenantIdIncorrect);
         }
 
         var extractedQueueName = options.OutboundConnectionString.ExtractOutboundQueueName();
         if (string.IsNullOrWhiteSpace(extractedQueueName))
         {
-            throw new InvalidOperationException("Queue name is missing from outbound connection string");
+            throw new InvalidOperationException(ErrorMessages.ConnectionString.QueueNameMissing);
         }
 
         this.queueName = extractedQueueName;

@@ -27,6 +27,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
     using Jalnotec.Data.Entities;
     using Jalnotec.Integration.WebService.PlugIns.Postprocessor.FieldMap;
     using Jalnotec.Pim.B2B.Subscriber.Configuration.Interfaces;
+    using Jalnotec.Pim.B2B.Subscriber.Constants;
     using Jalnotec.Pim.B2B.Subscriber.Extensions;
     using Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Enums;
     using Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Models;
@@ -184,7 +185,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
             // Only an environment named production, in any letter case, republishes the product,
             // and it is published by its PIM id rather than its commerce id.
             var environmentName = this.configurationProvider.GetEnvironmentName();
-            if (environmentName.EqualsIgnoreCase("production"))
+            if (environmentName.EqualsIgnoreCase(ServiceBusConstants.ProductionSubscription))
             {
                 await publishProductService.PublishProductAsync(pimProduct.Id, cancellationToken);
             }

@@ -10,6 +10,7 @@
 using Azure.Messaging.ServiceBus;
 
 using Jalnotec.Core.Interfaces.Dependency;
+using Jalnotec.Pim.B2B.Subscriber.Constants;
 using Jalnotec.Pim.B2B.Subscriber.Extensions;
 using Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services.Interfaces;
 
@@ -95,13 +96,13 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services
         {
             if (string.IsNullOrWhiteSpace(connectionString))
             {
-                throw new InvalidOperationException("Inbound connection string must be provided in ListenerOptions");
+                throw new InvalidOperationException(ErrorMessages.ConnectionString.InboundConnectionStringRequired);
             }
 
             // Extract topic name from EntityPath in connection string
-            if (!connectionString.ContainsIgnoreCase(";EntityPath=data-synchronization-"))
+            if (!connectionString.ContainsIgnoreCase(ServiceBusConstants.EntityPathPrefix + ServiceBusConstants.DataSynchronizationPrefix))
             {
-                throw new InvalidOperationException("Inbound connection string must contain an EntityPath with data-synchronization- prefix");
+                throw new InvalidOperationException(ErrorMessages.ConnectionString.InboundInvalidEntityPathPrefix);
             }
 
             // The connection string must contain ";EntityPath=data-synchronization-"
@@ -110,7 +111,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services
             var (entityPath, _) = connectionString.ExtractInboundInformation();
             if (string.IsNullOrWhiteSpace(entityPath))
             {
-                throw new InvalidOperationException("Topic name is missing from inbound connection string");
+                throw new InvalidOperationException(ErrorMessages.ConnectionString.TopicNameMissing);
             }
 
             // The environment name is used as the subscription name under that topic, so each
