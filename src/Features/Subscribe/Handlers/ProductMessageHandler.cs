@@ -196,17 +196,17 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
         /// <summary>
         /// Finds the commerce product for a PIM id, first by the stored lookup number and, if the
         /// PIM number has since changed, by the new number; if neither exists, it creates one named
-        /// after the PIM number. In the tuple, Item1 is the stored number and Item2 the new one.
-        /// Example: lookup ("ABC-1", ""), message number "ABC-2": an existing ABC-1 gets ErpNumber
-        /// ABC-2, otherwise ABC-2 is tried, and the lookup becomes ("ABC-1", "ABC-2").
+        /// after the PIM number. Example: lookup ("ABC-1", ""), message number "ABC-2": an
+        /// existing ABC-1 gets ErpNumber ABC-2, otherwise ABC-2 is tried, and the lookup becomes
+        /// ("ABC-1", "ABC-2").
         /// </summary>
-        private Product GetOrCreateProduct(Dictionary<Guid, (string, string)> pimProductLookups, Guid pimProductId, string pimProductNumber, bool doGetForUpdate = false)
+        private Product GetOrCreateProduct(Dictionary<Guid, (string ProductNumber, string NewProductNumber)> pimProductLookups, Guid pimProductId, string pimProductNumber, bool doGetForUpdate = false)
         {
             var pimProductExists = pimProductLookups.ContainsKey(pimProductId);
             // With no stored lookup, the product is looked up by the PIM number itself, so a
             // product already in the catalog under that number is matched rather than duplicated.
-            var product = this.entityManagementService.GetEntity<Product>(pimProductExists ? pimProductLookups[pimProductId].Item1 : pimProductNumber);
-            if (pimProductExists && product == null && !pimProductLookups[pimProductId].Item1.EqualsIgnoreCase(pimProductNumber))
+            var product = this.entityManagementService.GetEntity<Product>(pimProductExists ? pimProductLookups[pimProductId].ProductNumber : pimProductNumber);
+            if (pimProductExists && product == null && !pimProductLookups[pimProductId].ProductNumber.EqualsIgnoreCase(pimProductNumber))
             {
                 // This PIM product number was changed, so find (just in-case we previously processed it) based on new number:
                 product = this.entityManagementService.GetEntity<Product>(pimProductNumber);
@@ -252,7 +252,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
         /// PIM number beside the old one. A matching number leaves the entry as it is, so it is not
         /// written again.
         /// </summary>
-        private static void UpdatePimProductLookups(Dictionary<Guid, (string, string)> pimProductLookups, Guid pimProductId, string pimProductNumber)
+        private static void UpdatePimProductLookups(Dictionary<Guid, (string ProductNumber, string NewProductNumber)> pimProductLookups, Guid pimProductId, string pimProductNumber)
         {
             if (!pimProductLookups.ContainsKey(pimProductId))
             {
@@ -261,10 +261,10 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                 return;
             }
 
-            if (!pimProductLookups[pimProductId].Item1.EqualsIgnoreCase(pimProductNumber))
+            if (!pimProductLookups[pimProductId].ProductNumber.EqualsIgnoreCase(pimProductNumber))
             {
                 // This indicates the product number has changed, so we need to register the new number (and we keep the old number alongside it):
-                pimProductLookups[pimProductId] = (pimProductLookups[pimProductId].Item1, pimProductNumber);
+                pimProductLookups[pimProductId] = (pimProductLookups[pimProductId].ProductNumber, pimProductNumber);
             }
         }
 
@@ -799,7 +799,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
         /// stub related products are created as needed, and links absent from the message are
         /// removed.
         /// </summary>
-        private void ProcessRelatedProducts(Guid productId, IReadOnlyCollection<ProductRelatedProductDto> relatedProducts, Dictionary<Guid, (string, string)> pimProductLookups)
+        private void ProcessRelatedProducts(Guid productId, IReadOnlyCollection<ProductRelatedProductDto> relatedProducts, Dictionary<Guid, (string ProductNumber, string NewProductNumber)> pimProductLookups)
         {
             if (relatedProducts.Count == 0)
             {

@@ -90,8 +90,8 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                 var selectedAttributeType = entityManagementService.GetEntity<AttributeType>(newAttributeTypeName);
                 // A null result means nothing is stored under the new key, so a type is created
                 // under it. This path never reads the type under the old key.
-                var hasNewAttributeTypeName = selectedAttributeType == null;
-                if (hasNewAttributeTypeName)
+                var isNewAttributeType = selectedAttributeType == null;
+                if (isNewAttributeType)
                 {
                     selectedAttributeType = entityManagementService.CreateEntity<AttributeType>(newAttributeTypeName);
                 }
@@ -113,7 +113,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                 // A type created just now cannot have stored values, so the query is skipped and
                 // an empty list is used. The list is then changed in place by
                 // ProcessAttributeValues and read by ProcessTranslatedValues.
-                var existingAttributeValues = hasNewAttributeTypeName
+                var existingAttributeValues = isNewAttributeType
                     ? new List<AttributeValue>()
                     : entityManagementService.GetEntities<AttributeValue>(x => x.AttributeTypeId == selectedAttributeType.Id).ToList();
 

@@ -208,11 +208,11 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services
 
             for (var i = 0; i < batches; i++)
             {
-                var paramter = Expression.Parameter(typeof(T), "x");
+                var parameter = Expression.Parameter(typeof(T), "x");
                 // The ordering key is built as an expression tree over IBusinessObject.Id so it
                 // can be used as a query ordering for any T; Skip and Take rely on that order to
                 // page through the rows.
-                foreach (var entity in entities.OrderBy(Expression.Lambda<Func<T, Guid>>(Expression.Property(paramter, typeof(IBusinessObject).GetMethod("get_Id")), paramter)).Skip(i * batchSize).Take(batchSize).ToArray())
+                foreach (var entity in entities.OrderBy(Expression.Lambda<Func<T, Guid>>(Expression.Property(parameter, typeof(IBusinessObject).GetMethod("get_Id")), parameter)).Skip(i * batchSize).Take(batchSize).ToArray())
                 {
                     // Each delete goes through DeleteEntity, so a failing row is logged and
                     // skipped rather than stopping the batch.
