@@ -4,7 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Enums;
 
 namespace Jalnotec.Pim.B2B.Subscriber.Comparers;
 

@@ -39,7 +39,7 @@ internal static class StringExtensions
             return null;
         }
 
-        var propertyInfo = memberExpression.Member as System.Reflection.PropertyInfo;
+        var propertyInfo = memberExpression.Member as PropertyInfo;
         var stringLengthAttribute = propertyInfo?.GetCustomAttribute<StringLengthAttribute>();
 
         return stringLengthAttribute?.MaximumLength;

@@ -11,6 +11,7 @@ using Jalnotec.Core.BootStrapper;
 using Jalnotec.Core.Common;
 using Jalnotec.Core.Interfaces.BootStrapper;
 using Jalnotec.Pim.B2B.Subscriber.Configuration.Interfaces;
+using Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Models;
 using Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services.Interfaces;
 
 using Microsoft.Extensions.DependencyInjection;
@@ -68,7 +69,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe
 		/// only the inbound one is passed to StartAsync.
 		/// </summary>
 		private static bool ShouldStartSynchronization(
-			Pim.B2B.Subscriber.Features.Subscribe.Models.PimSynchronizationOptions? options,
+			PimSynchronizationOptions? options,
 			string environmentName)
 		{
 			return options is not null

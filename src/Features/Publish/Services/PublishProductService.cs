@@ -28,7 +28,7 @@ internal class PublishProductService : IPublishProductService
     /// serviceBusClientLazy.Value has been read.
     /// </summary>
     private string queueName = null!;
-    private Guid tenantId  = default!;
+    private Guid tenantId;
 
     private readonly Lazy<ServiceBusClient> serviceBusClientLazy;
     private readonly IConfigurationProvider configurationProvider;
@@ -114,8 +114,7 @@ internal class PublishProductService : IPublishProductService
         // If the inbound string has no EntityPath with the data-synchronization- prefix, the call
         // throws ArgumentException. If the suffix after that prefix is not a GUID, it returns
         // Guid.Empty, which the next check rejects.
-        var tuple = options.InboundConnectionString.ExtractInboundInformation();
-        var extractedTenantId = tuple.tenantId;
+        var extractedTenantId = options.InboundConnectionString.ExtractInboundInformation().tenantId;
 
         if (extractedTenantId == Guid.Empty)
         {

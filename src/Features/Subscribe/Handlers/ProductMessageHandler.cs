@@ -724,9 +724,8 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                 }
                 else
                 {
-                    // SortOrder is cast to decimal for the entity; content is written only when a
-                    // ContentManagerId is present.
-                    specification.SortOrder = (decimal)productSpecification.SortOrder;
+                    // Content is written only when a ContentManagerId is present.
+                    specification.SortOrder = productSpecification.SortOrder;
                     specification.Description = productSpecification.Description.TruncateToMaxLength<Specification>(x => x.Description);
                     specification.IsActive = true;
 
@@ -1003,7 +1002,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
                 commerceProductDocument.ParentTable = "ProductTable";
                 // LanguageId is the id for the document's language code, or null when that code is
                 // not among the loaded languages.
-                commerceProductDocument.LanguageId = productMedia.Language != null && languages.TryGetValue(productMedia.Language, out var language) ? (Guid?)language.Id : null;
+                commerceProductDocument.LanguageId = productMedia.Language != null && languages.TryGetValue(productMedia.Language, out var language) ? language.Id : null;
                 remainingProductDocumentIds.Add(commerceProductDocument.Id);
             }
 

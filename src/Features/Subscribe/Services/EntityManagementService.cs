@@ -256,9 +256,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services
             var table = repository.GetTable();
             // Unlike GetEntities, this always queries the database table and does not look at
             // locally tracked entities.
-            var matchExists = await table.AnyAsync(condition);
-
-            return matchExists;
+            return await table.AnyAsync(condition);
         }
 
         /// <summary>
