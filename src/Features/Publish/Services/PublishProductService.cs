@@ -65,7 +65,7 @@ internal class PublishProductService : IPublishProductService
             Subject = ServiceBusConstants.MessageProperties.PublishProductSubject,
         };
 
-        LogHelper.For(this).Error($"[PIM-Connector] demo.", JsonSerializer.Serialize(publishProductDto));
+        LogHelper.For(this).Error("[PIM-Connector] demo.", JsonSerializer.Serialize(publishProductDto));
         await sender.SendMessageAsync(message, token);
     }
 

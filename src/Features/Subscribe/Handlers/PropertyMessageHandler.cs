@@ -130,7 +130,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
             var productEntityConfiguration = entityManagementService.GetEntity<EntityConfiguration>("product");
             if (productEntityConfiguration == null)
             {
-                LogHelper.For(this).Warn($"[PIM-Connector] EntityConfiguration for product does not exist!");
+                LogHelper.For(this).Warn("[PIM-Connector] EntityConfiguration for product does not exist!");
             }
             else
             {
@@ -300,7 +300,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Handlers
 
                 if (string.IsNullOrWhiteSpace(propertyTranslatedValue.TranslatedKey))
                 {
-                    LogHelper.For(this).Warn($"[PIM-Connector] Missing TranslationKey.");
+                    LogHelper.For(this).Warn("[PIM-Connector] Missing TranslationKey.");
                     continue;
                 }
 

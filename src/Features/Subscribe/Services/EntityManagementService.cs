@@ -185,7 +185,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services
             }
             catch (Exception ex)
             {
-                LogHelper.For(this).Error($"[NewPIMConnector] Error deleting entity.", ex);
+                LogHelper.For(this).Error("[NewPIMConnector] Error deleting entity.", ex);
 
                 return false;
             }

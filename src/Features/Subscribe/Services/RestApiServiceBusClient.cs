@@ -133,7 +133,7 @@ namespace Jalnotec.Pim.B2B.Subscriber.Features.Subscribe.Services
             var lockLocation = response.Headers.Location?.ToString();
             if (string.IsNullOrWhiteSpace(lockLocation))
             {
-                LogHelper.For(this).Error($"Failed to fetch message. Missing LockLocation.");
+                LogHelper.For(this).Error("Failed to fetch message. Missing LockLocation.");
                 return (null, null);
             }
 
